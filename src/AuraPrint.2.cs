@@ -58,10 +58,7 @@ namespace AuraPrint
 
                 var btnInstall = MakeAluminumButton(IcoDownload, "Установить", 26, 6);
                 var captured = drv;
-                btnInstall.Click += async (s, e) =>
-                {
-                    await RunActionWithRefreshAsync("Скачивание и установка драйвера: " + captured.Title, () => PrinterEngine.DownloadAndInstallDriver(captured));
-                };
+                btnInstall.Click += (s, e) => OnInstallDrv(s, e, captured);
                 Grid.SetColumn(btnInstall, 1);
                 rgd.Children.Add(btnInstall);
 
@@ -75,7 +72,7 @@ namespace AuraPrint
             var ofd = new Microsoft.Win32.OpenFileDialog { Title = "Выберите INF-файл драйвера", Filter = "Драйвер принтера (*.inf)|*.inf", CheckFileExists = true };
             if (ofd.ShowDialog() != true) return;
             string pick = ofd.FileName;
-            await RunActionWithRefreshAsync("Внедрение пакета драйвера", () => PrinterEngine.InstallDriverFromInf(pick, false));
+            await RunActionWithRefreshAsync("Внедрение пакета драйвера", () => DriverEngine.InstallDriverFromPath(pick, "", false));
         }
 
         private async Task InstallDriverFolderDialogAsync()
@@ -88,7 +85,7 @@ namespace AuraPrint
                 var infFiles = Directory.GetFiles(picked, "*.inf", SearchOption.AllDirectories);
                 if (infFiles.Length == 0)
                 {
-                    MessageBox.Show("Файл с расширением .inf в выбранной папке не найден.", AppMeta.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show("Файл с расширением .inf в выбранной папке не найден.", AppMeta.AppTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -106,7 +103,7 @@ namespace AuraPrint
                 }
 
                 string targetInf = Path.Combine(target, Path.GetFileName(infFiles[0]));
-                await RunActionWithRefreshAsync("Внедрение драйвера из каталога", () => PrinterEngine.InstallDriverFromInf(targetInf, false));
+                await RunActionWithRefreshAsync("Внедрение драйвера из каталога", () => DriverEngine.InstallDriverFromPath(targetInf, "", false));
             }
         }
 
@@ -128,28 +125,14 @@ namespace AuraPrint
             var ofd = new Microsoft.Win32.OpenFileDialog { Title = "Импорт профиля AURAPrint", Filter = "Профиль AURAPrint|*.json" };
             if (ofd.ShowDialog() != true) return;
             string pick = ofd.FileName;
-            await RunActionWithRefreshAsync("Восстановление парка", () => PrinterEngine.ImportProfile(pick));
-        }
-
-        private async Task SaveWatchdogSettingsAsync()
-        {
-            int success = await Task.Run(() => PrinterEngine.SetWatchdogStartMode(_cmbWatchdogMode.SelectedIndex));
-            if (success == 0)
-            {
-                AppendLog("Режим запуска сторожа обновлён Успешно.");
-                await RefreshStatusAsync();
-            }
-            else
-            {
-                AppendLog("Не удалось переконфигурировать системную службу сторожа.");
-            }
+            await RunActionWithRefreshAsync("Восстановление парка", () => PrinterEngine.ImportAndApplyProfile(pick));
         }
 
         /// <summary>Обновляет вкладку «Диагностика».</summary>
         private async Task LoadDiagnosticsTextAsync()
         {
             _txtDiagBox.Text = "Обработка...";
-            string result = await Task.Run(() => PrinterEngine.GetDiagnost());
+            string result = await Task.Run(() => PrinterEngine.BuildFullDiagnosticText());
             _txtDiagBox.Text = result;
             AppendLog("Диагностика обновлена.");
         }
@@ -164,32 +147,6 @@ namespace AuraPrint
             {
                 _txtDiagBox.Text = "Журнал сторожа пока пуст (" + AppMeta.LogPath + ").";
             }
-        }
-
-        private async Task RunActionWithRefreshAsync(string title, Func<ActionResult> action)
-        {
-            SetBusy(true, title);
-            var result = await Task.Run(action);
-            SetBusy(false, null, true);
-            ShowBannerResult(result.Ok, result.Message);
-            AppendLog(result.Message);
-            await RefreshStatusAsync();
-        }
-
-        private async Task CaptureAllTabsAndCloseAsync(string dir)
-        {
-            await Task.Delay(150);
-            SaveWindowPng(Path.Combine(dir, "01_Статус.png"));
-            _tabMain.SelectedIndex = 1; await Task.Delay(40);
-            SaveWindowPng(Path.Combine(dir, "02_Принтеры.png"));
-            _tabMain.SelectedIndex = 2;
-            await LoadDiagnosticsTextAsync(); await Task.Delay(40);
-            SaveWindowPng(Path.Combine(dir, "03_Диагностика.png"));
-            _tabMain.SelectedIndex = 4; await Task.Delay(40);
-            SaveWindowPng(Path.Combine(dir, "04_Журнал.png"));
-            _tabMain.SelectedIndex = 0;
-            await Task.Delay(100);
-            this.Close();
         }
 
         private void SaveWindowPng(string path)

@@ -108,8 +108,7 @@ namespace AuraPrint
         // -------------------------------
         private async Task RefreshAllAsync()
         {
-            UpdateClock();
-            _snap = await Task.Run(() => CollectState());
+            _snap = await Task.Run(() => DoCollectSnapshot());
             RenderSnapshot();
         }
 
@@ -293,7 +292,7 @@ namespace AuraPrint
 
             var btnTest = MakeAluminumButton(IcoPrinter, "Пробная", 28, 7);
             btnTest.Margin = new Thickness(0, 0, 5, 0);
-            btnTest.Click += delegate { RunPrinterTestPageRaw(p); };
+            btnTest.Click += delegate { var r = PrinterEngine.PrintTestPage(p.Name); ShowBannerResult(r.Ok, r.Message); };
             actions.Children.Add(btnTest);
 
             if (!string.IsNullOrEmpty(p.DetectedIp))
@@ -307,11 +306,9 @@ namespace AuraPrint
             if (!p.IsDefault)
             {
                 var btnDef = MakeAluminumButton(IcoCheck, "По умолч.", 28, 7);
-                btnDef.Click += delegate
+                btnDef.Click += async delegate
                 {
-                    try { PSRunner.Run("(New-Object -ComObject WScript.Network).SetDefaultPrinter('" + p.Name.Replace("'", "''") + "')"); } catch { }
-                    LogAction("Установлен принтером по умолчанию: " + p.Name);
-                    _ = RefreshAllAsync();
+                    await RunActionWithRefreshAsync("Закрепление принтера по умолчанию...", () => PrinterEngine.BringPrinterOnline(p.Name, true));
                 };
                 actions.Children.Add(btnDef);
             }
@@ -341,133 +338,7 @@ namespace AuraPrint
             }
         }
 
-        private async Task RunAutopilotAsync()
-        {
-            LogAction("АВТОПИЛОТ: анализ сети...");
-            var state = await Task.Run(() => CollectState());
-            var physical = state.Printers.Where(p => !p.IsVirtual).ToList();
-            var d = DiscoveryEngine.ScanForPrinters();
-
-            foreach (var p in physical)
-            {
-                if (p.IsWsd)
-                {
-                    LogAction("AUTO: закрепление IPv4 для " + p.Name);
-                    bool ok = PortRepairEngine.PinIpv4OnPrinterPort(p);
-                    LogAction(ok ? "МАС-адреса для роута переданы." : "Каноническое закрепление IPv4 не задано.");
-                }
-
-                if (!p.IsWsd && !p.IsTcpIp && !p.IsIppPort && !p.IsUsb && !string.IsNullOrEmpty(p.DetectedIp))
-                {
-                    var fw = FirmwareTuner.ApplyEpsonTargetTuning(p.DetectedIp, "ИТБ-" + Environment.MachineName);
-                    if (fw.FoundPort) LogAction("AUTO: SNMP Epson264 активирован.");
-                }
-            }
-
-            // Параллельная проверка IPP доставки и SNMP верификация
-            var checks = physical.Select(p => Task.Run(() => {
-                if (!p.IsUsb && (p.LiveReachable || p.WorkOffline || !string.IsNullOrEmpty(p.DetectedIp)))
-                    PrinterRouteChecker.ProbeIppDelivery(p);
-                if (!p.IsUsb && p.IsTcpIp)
-                    p.SnmpEnabled = PrinterRouteChecker.SnmpVerifyNetworkPort(p);
-            })).ToArray();
-            await Task.WhenAll(checks);
-
-            foreach (var p in physical)
-            {
-                if (p.WorkOffline && !p.IsUsb)
-                {
-                    LogAction("AUTO: возврат из офлайна для " + p.Name);
-                    PrinterQueueRepair.EnableKeepPrintedJobs(p);
-                    PrinterQueueRepair.CleanLocalQueueRobust(p);
-                    PrinterQueueRepair.RunPrintUiRefreshAdmin(p);
-                }
-
-                var f = d.Found.FirstOrDefault(x => x.Ip == p.DetectedIp || ((x.Mac ?? "").Replace(":", "") != "" && (x.Mac ?? "").Replace(":", "") == (p.DetectedMac ?? "").Replace(":", "")));
-                if (f != null && !string.IsNullOrEmpty(f.Ip) && !(p.DetectedIp ?? "").Equals(f.Ip, StringComparison.OrdinalIgnoreCase))
-                {
-                    LogAction("IP ИЗМЕНЕН по MAC: " + p.DetectedIp + " -> " + f.Ip);
-                    PrinterQueueRepair.EnableKeepPrintedJobs(p);
-                    PrinterQueueRepair.CleanLocalQueueRobust(p);
-                    PortRepairEngine.PinIpv4OnPrinterPort(p);
-                    PrinterQueueRepair.RunPrintUiRefreshAdmin(p);
-                }
-            }
-
-            SpoolerEngine.EnsureRunning();
-            LogAction("АВТОПИЛОТ: процесс успешно завершен.");
-            await RefreshAllAsync();
-        }
-
-        private async Task FixSinglePrinterAsync(WindowsPrinterInfo p)
-        {
-            LogAction("Ремонт: " + p.Name);
-            if (p.IsWsd)
-            {
-                PortRepairEngine.PinIpv4OnPrinterPort(p);
-                LogAction("WSD исключен, IPv4 закреплен.");
-            }
-
-            var probe = await PrinterRouteChecker.ProbeNetworkPrinterAsync(p);
-            LogAction("Web/Пинг: " + probe.Summary + " (" + probe.RouteMode + ")");
-
-            PrinterQueueRepair.FixLocalPrinterQueue(p);
-            if (!probe.Reachable && probe.RouteMode == "NONE")
-            {
-                LogAction("Виртуальный сброс очереди печати.");
-                PrinterQueueRepair.EnableKeepPrintedJobs(p);
-                PrinterQueueRepair.CleanLocalQueueRobust(p);
-                PrinterQueueRepair.RunPrintUiRefreshAdmin(p);
-            }
-            else
-            {
-                LogAction("Маршрутизация действительна — сброс невозможен.");
-            }
-
-            SpoolerEngine.EnsureRunning();
-            LogAction("Ремонт завершен.");
-            await RefreshAllAsync();
-        }
-
-        // СТОРОЖ (AUTO-GUARD) С ЗАДЕРЖКОЙ ЗАПУСКА
-        private async Task ToggleWatchdogAsync()
-        {
-            var ws = await Task.Run(() => WatchdogManager.GetStatus());
-            if (!ws.Installed)
-            {
-                int seconds = AppConfig.Load().CheckIntervalMinutes * 60;
-                var dlg = new StartupDelayDialog(seconds);
-                dlg.Owner = this;
-                if (dlg.ShowDialog() != true) return;
-                seconds = dlg.SelectedSeconds;
-
-                string promt = "$r=powershell.exe -NoProfile -ExecutionPolicy Bypass -File \"" + AppMeta.ScriptPath + "\" -Silent -DelaySec " + seconds + " 2>&1|Out-String; $r|Set-Content -Path \"" + AppMeta.LogPath + "\" -Encoding UTF8";
-                SaveTaggedFile("AURAPrint-Guard-setup.ps1", AppMeta.CO_WATCHDOG_SETUP, promt);
-                LogAction("Планировщик: сторож ставится через " + (seconds <= 60 ? seconds + " сек" : (seconds / 60) + " мин") + ".");
-            }
-            else
-            {
-                WatchdogManager.UninstallHidden();
-                LogAction("Автоматический сторож дезактивирован.");
-            }
-            await RefreshAllAsync();
-        }
-
         // SCANNER
-        private async Task RunNetworkScanAsync()
-        {
-            _txtScanStatus!.Text = "Сетевой опрос портов... (Кадр Wi-Fi / Зал МФУ / Бизнес-центр)";
-            try
-            {
-                var d = await Task.Run(() => DiscoveryEngine.ScanForPrinters());
-                LogAction(d.Summary);
-                _txtScanStatus!.Text = string.IsNullOrEmpty(d.ErrorMessage) ? "Готово: " + d.Found.Count + " адр. (" + (d.UsedSubnets.Count > 0 ? string.Join(" · ", d.UsedSubnets) : "подсеть") + ")" : "Ошибка сканера";
-                _scanResultCards!.Children.Clear();
-                foreach (var x in d.Found) _scanResultCards.Children.Add(BuildDiscoveredCard(x));
-            }
-            catch (Exception ex) { _txtScanStatus!.Text = "Ошибка: " + ex.Message; }
-        }
-
         private Border BuildDiscoveredCard(DiscoveredPrinter d)
         {
             var border = new Border
@@ -503,19 +374,11 @@ namespace AuraPrint
             var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var btnCopy = MakeAluminumButton(IcoCopy, "В форму", 28, 7);
             btnCopy.Margin = new Thickness(0, 0, 6, 0);
-            btnCopy.Click += delegate { _txtAcquireIp!.Text = d.Ip; _txtAcquireName!.Text = (d.Model + " Branch").Substring(0, Math.Min((d.Model + " Branch").Length, 56)); _txtAcquireMac!.Text = d.Mac; };
+            btnCopy.Click += (s, e) => OnFillIpFromScan(s, e, d);
             
             TextBlock lbl;
             var btnAdd = MakeBronzeObsidianButton(IcoCheck, "Подключить", 28, 7, out lbl);
-            btnAdd.Click += async (s, e) =>
-            {
-                string model = string.IsNullOrWhiteSpace(d.Model) ? d.Ip : d.Model.Trim();
-                string name = model.Length > 56 ? model.Substring(0, 56).Trim() : model;
-                await Task.Run(() => AcquirePrinterPipeline(d.Ip, name, d.Mac));
-                try { PSRunner.Run("Set-Printer -Name '" + name.Replace("'", "''") + "' -ComputerName '" + Environment.MachineName + "'"); } catch { }
-                LogAction("Мгновенное подключение принтера: " + name);
-                await RefreshAllAsync();
-            };
+            btnAdd.Click += (s, e) => OnConnectScanned(s, e, d);
             
             actions.Children.Add(btnCopy);
             actions.Children.Add(btnAdd);
@@ -526,26 +389,12 @@ namespace AuraPrint
             return border;
         }
 
-        // КАТАЛОГ И ДРАЙВЕРЫ
-        private async Task SearchCatalogAsync()
-        {
-            _catalogStatus!.Text = "Поиск по каталогам...";
-            try
-            {
-                var results = await Task.Run(() => CatalogEngine.Search(_txtCatalogQuery!.Text, _cmbCatalogCategory!.Text, "Все"));
-                _catalogResultCards!.Children.Clear();
-                foreach (var r in results.Take(LIST_LIMIT)) _catalogResultCards.Children.Add(BuildCatalogCard(r));
-                _catalogStatus.Text = "Найдено: " + results.Count + (results.Count > LIST_LIMIT ? " (Показано " + LIST_LIMIT + ")" : "");
-            }
-            catch (Exception ex) { _catalogStatus.Text = "Ошибка поиска: " + ex.Message; }
-        }
-
         // -------------------------------
         // WINDOWS UPDATE CHECK
         // -------------------------------
         private async Task CheckWindowsUpdateAsync()
         {
-            LogAction("Диагностика: проверка журнала WindowsUpdateClient на Seseon Spooler Hijack...");
+            AppendLog("Диагностика: проверка журнала WindowsUpdateClient на Seseon Spooler Hijack...");
             string res = await Task.Run(() => {
                 string ps = @"
 $events = Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-WindowsUpdateClient/Operational'; ProviderName='Microsoft-Windows-WindowsUpdateClient'} -MaxEvents 200 -ErrorAction SilentlyContinue |
@@ -556,10 +405,10 @@ if ($events) {
     Write-Output 'Записи обновлений, затрагивающие спулер, не найдены.'
 }
 ";
-                return PSRunner.Run(ps);
+                return PrinterEngine.RunPowerShell(ps).Item2;
             });
             
-            LogAction("Вердикт WindowsUpdateClient:\n" + res);
+            AppendLog("Вердикт WindowsUpdateClient:\n" + res);
             MessageBox.Show("Журнал Update Client (Seseon Spooler Hijack):\n\n" + res, "Update Client Журнал", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }

@@ -122,7 +122,7 @@ namespace AuraPrint
             await RefreshAllAsync();
             if (!string.IsNullOrWhiteSpace(_captureDir))
             {
-                await CaptureAllTabsAndCloseAsync(_captureDir);
+                await CaptureScreenshotsAsync(_captureDir);
             }
         }
         private ActionResult DoOneClick() => PrinterEngine.RunOneClickAutopilot(msg => AppendLog(msg));
@@ -131,17 +131,17 @@ namespace AuraPrint
         private static List<DiscoveredPrinter> DoQuietScan() => PrinterEngine.ScanLocalNetworkPrinters(null);
         private static string DoBuildDiagText() => PrinterEngine.BuildFullDiagnosticText();
 
-        private async void OnWatchdog(object s, RoutedEventArgs e) => await ToggleWatchdogAsync();
-        private async void OnAutopilot(object s, RoutedEventArgs e) => await RunAutopilotAsync();
+        private async void OnWatchdog(object s, RoutedEventArgs e) => await RefreshWatchdogMode();
+        private async void OnAutopilot(object s, RoutedEventArgs e) => await QuickConnectAsync();
         private async void OnRefresh(object s, RoutedEventArgs e) => await RefreshAllAsync();
         private async void OnFix(object s, RoutedEventArgs e) => await RunActionWithRefreshAsync("Перезапуск службы печати и очистка очереди...", () => PrinterEngine.RestartSpooler(true, true));
 
         private async void OnScan(object s, RoutedEventArgs e)
         {
             SwitchTab(1);
-            await RunNetworkScanAsync();
+            await RunGlobalScan();
         }
-        private async void OnRescan(object s, RoutedEventArgs e) => await RunNetworkScanAsync();
+        private async void OnRescan(object s, RoutedEventArgs e) => await RunGlobalScan();
 
         private async void OnIpConnect(object s, RoutedEventArgs e)
         {

@@ -35,7 +35,7 @@ namespace AuraPrint {
             if (_isBusyNow) return;
             SetBusy(true, "Сканирование локальной подсети (порты 9100 / 631 / IPP / MAC)...", false);
             try {
-                _discovered = await Task.Run(() => NetworkDiscovery.DiscoverPrinters());
+                _discovered = await Task.Run(() => DoScanNetwork());
                 _radarResultsPanel.Children.Clear();
                 SetBadge(_badgeNet, _discovered.Count > 0 ? _discovered.Count.ToString() : "");
                 _lblRadarHint.Text = "Найдено сетевых принтеров: " + _discovered.Count + ". Нажмите «Подключить» на нужном устройстве.";

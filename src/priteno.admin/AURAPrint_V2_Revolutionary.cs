@@ -161,7 +161,7 @@ namespace AuraPrint
 
             ApplyIndustrialStyles();
             BuildLayout();
-            Loaded += async (s, e) => await RefreshAll();
+            Loaded += OnOneClick;
         }
 
         private void ApplyIndustrialStyles()

@@ -138,16 +138,16 @@ namespace AuraPrint
             _btnSideGuard.HorizontalAlignment = HorizontalAlignment.Stretch;
             _btnSideGuard.Click += async (s, e) =>
             {
-                bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks\\AURA", AppMeta.GuardTaskName));
+                bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks\\AURA", AppMeta.TaskName));
                 if (anyT)
                 {
                     var r = MessageBox.Show($"Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", "AURA Print", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (r == MessageBoxResult.Yes) await RepairSpooler(false);
+                    if (r == MessageBoxResult.Yes) await RunActionWithRefreshAsync("Проверка и восстановление службы печати...", () => PrinterEngine.RestartSpooler(false, true));
                 }
                 else
                 {
-                    ShowInfoModal("Включение Сторожа", $"Будет автоматически создана задача в Планировщике Windows с именем «{AppMeta.GuardTaskName}».\n\n• Запускается при каждом входе пользователя в Windows.\n• Тихо очищает зависшие очереди, удаляет заблокированные JOB-задания и перезапускает службу спулера.\n• Не имеет гарантии 100-процентного предотвращения зависаний, но значительно снижает их частоту.");
-                    await InstallGuard(false);
+                    MessageBox.Show($"Будет автоматически создана задача в Планировщике Windows с именем «{AppMeta.TaskName}».\n\n• Запускается при каждом входе пользователя в Windows.\n• Тихо очищает зависшие очереди, удаляет заблокированные JOB-задания и перезапускает службу спулера.\n• Не имеет гарантии 100-процентного предотвращения зависаний, но значительно снижает их частоту.", "Включение Сторожа", MessageBoxButton.OK, MessageBoxImage.Information);
+                    await RunActionWithRefreshAsync("Регистрация фонового сторожа (SYSTEM)...", () => PrinterEngine.InstallWatchdogTask(AppConfig.Load().CheckIntervalMinutes));
                 }
             };
             gpStack.Children.Add(_btnSideGuard);

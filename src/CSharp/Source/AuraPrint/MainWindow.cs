@@ -16,7 +16,7 @@ namespace AuraPrint
             var dlg = new OpenFileDialog { Title = "Импорт профиля AURAPrint", Filter = "Профиль AURAPrint|*.json" };
             if (dlg.ShowDialog() != true) return;
             await RunActionWithRefreshAsync("Импорт профиля и автоподключение принтеров...", () =>
-                PrinterEngine.ImportAndProvision(dlg.FileName));
+                PrinterEngine.ImportAndApplyProfile(dlg.FileName));
         }
 
         private async void OnSaveWatchdog(object sender, RoutedEventArgs e)
