@@ -128,13 +128,7 @@ namespace AuraPrint
             forms.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             forms.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            Grid ipForm = new Grid();
-            ipForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
-            ipForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            for (int i = 0; i < 5; i++) ipForm.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            TextBlock ipTitle = new TextBlock { Text = "Прямое подключение по IPv4", FontSize = 12.4, FontWeight = FontWeights.Bold, Foreground = B(ColInk), Margin = new Thickness(0, 0, 0, 8) };
-            Grid.SetColumnSpan(ipTitle, 2);
-            ipForm.Children.Add(ipTitle);
+            Grid ipForm = MakeFormGrid("Прямое подключение по IPv4", 96);
             _txtIpName = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
             AddFormRow(ipForm, 1, "Имя принтера", _txtIpName);
             _txtIpAddr = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
@@ -153,13 +147,7 @@ namespace AuraPrint
             ipForm.Children.Add(btnIpConnect);
             forms.Children.Add(MakeCeramicPlate(ipForm, 12, new Thickness(14, 12, 14, 12), new Thickness(0, 0, 5, 0)));
 
-            Grid smbForm = new Grid();
-            smbForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
-            smbForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            for (int i = 0; i < 5; i++) smbForm.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            TextBlock smbTitle = new TextBlock { Text = "Общий принтер Windows (SMB)", FontSize = 12.4, FontWeight = FontWeights.Bold, Foreground = B(ColInk), Margin = new Thickness(0, 0, 0, 8) };
-            Grid.SetColumnSpan(smbTitle, 2);
-            smbForm.Children.Add(smbTitle);
+            Grid smbForm = MakeFormGrid("Общий принтер Windows (SMB)", 96);
             _txtSmbPath = new TextBox { Text = "\\\\", Margin = new Thickness(0, 0, 0, 6) };
             AddFormRow(smbForm, 1, "Сетевой путь", _txtSmbPath);
             _txtSmbUser = new TextBox { Margin = new Thickness(0, 0, 0, 6) };
@@ -187,13 +175,7 @@ namespace AuraPrint
             tab.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             tab.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            Grid drvForm = new Grid();
-            drvForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
-            drvForm.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            for (int i = 0; i < 5; i++) drvForm.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            TextBlock drvTitle = new TextBlock { Text = "Драйвер выбранного принтера", FontSize = 12.4, FontWeight = FontWeights.Bold, Foreground = B(ColInk), Margin = new Thickness(0, 0, 0, 8) };
-            Grid.SetColumnSpan(drvTitle, 2);
-            drvForm.Children.Add(drvTitle);
+            Grid drvForm = MakeFormGrid("Драйвер выбранного принтера", 150);
             _cmbTargetPrinter = new ComboBox { Margin = new Thickness(0, 0, 0, 6) };
             _cmbTargetPrinter.SelectionChanged += (s, e) => UpdateSelectedPrinterDriverUi();
             AddFormRow(drvForm, 1, "Принтер", _cmbTargetPrinter);
@@ -372,6 +354,19 @@ namespace AuraPrint
             Grid.SetColumn(diag, 1);
             tab.Children.Add(diag);
             return tab;
+        }
+
+        // Форма «подпись — поле»: заголовок в строке 0, строки 1–4 для AddFormRow и кнопок.
+        private static Grid MakeFormGrid(string title, double labelWidth)
+        {
+            Grid form = new Grid();
+            form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(labelWidth) });
+            form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            for (int i = 0; i < 5; i++) form.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            TextBlock caption = new TextBlock { Text = title, FontSize = 12.4, FontWeight = FontWeights.Bold, Foreground = B(ColInk), Margin = new Thickness(0, 0, 0, 8) };
+            Grid.SetColumnSpan(caption, 2);
+            form.Children.Add(caption);
+            return form;
         }
     }
 }
