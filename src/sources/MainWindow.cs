@@ -138,7 +138,7 @@ namespace AuraPrint
             _btnSideGuard.HorizontalAlignment = HorizontalAlignment.Stretch;
             _btnSideGuard.Click += async (s, e) =>
             {
-                bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks\\AURA", AppMeta.TaskName));
+                bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks", AppMeta.TaskName));
                 if (anyT)
                 {
                     var r = MessageBox.Show($"Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", "AURA Print", MessageBoxButton.YesNo, MessageBoxImage.Question);
