@@ -95,14 +95,12 @@ namespace AuraPrint
                 
                 foreach (var file in Directory.GetFiles(picked, "*.*", SearchOption.AllDirectories))
                 {
-                    string fName = Path.GetFileName(file);
-                    if (fName.EndsWith(".inf", StringComparison.OrdinalIgnoreCase) || fName.EndsWith(".cat", StringComparison.OrdinalIgnoreCase) || fName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || fName.EndsWith(".ini", StringComparison.OrdinalIgnoreCase))
-                    {
-                        File.Copy(file, Path.Combine(target, fName), true);
-                    }
+                    string dest = target + file.Substring(picked.TrimEnd(Path.DirectorySeparatorChar).Length);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                    File.Copy(file, dest, true);
                 }
 
-                string targetInf = Path.Combine(target, Path.GetFileName(infFiles[0]));
+                string targetInf = target + infFiles[0].Substring(picked.TrimEnd(Path.DirectorySeparatorChar).Length);
                 await RunActionWithRefreshAsync("Внедрение драйвера из каталога", () => DriverEngine.InstallDriverFromPath(targetInf, "", false));
             }
         }
