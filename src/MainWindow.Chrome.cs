@@ -53,7 +53,7 @@ namespace AuraPrint
                 Padding = new Thickness(6, 1, 6, 1), 
                 Margin = new Thickness(8, 0, 0, 0), 
                 VerticalAlignment = VerticalAlignment.Center, 
-                Child = new TextBlock { Text = "v2.0 PRO", FontSize = 9.2, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(ColBronzeDark) } 
+                Child = new TextBlock { Text = AppMeta.Badge, FontSize = 9.2, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontWeight = FontWeights.Bold, Foreground = B(ColBronzeDark) } 
             });
             
             Grid.SetColumn(leftPanel, 0);
@@ -82,9 +82,9 @@ namespace AuraPrint
             statusPill.Child = spStat;
             rightPanel.Children.Add(statusPill);
 
-            Button btnMin = MakeWinBtn("—", false);
+            Button btnMin = MakeWinBtn("—");
             btnMin.Click += (s, e) => WindowState = WindowState.Minimized;
-            Button btnMax = MakeWinBtn("☐", false);
+            Button btnMax = MakeWinBtn("☐");
             btnMax.Click += (s, e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
             Button btnClose = MakeWinBtn("✕", true);
             btnClose.Click += (s, e) => this.Close();
@@ -141,7 +141,7 @@ namespace AuraPrint
                 bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks", AppMeta.TaskName));
                 if (anyT)
                 {
-                    var r = MessageBox.Show($"Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", "AURA Print", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    var r = MessageBox.Show("Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", AppMeta.AppTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (r == MessageBoxResult.Yes) await RunActionWithRefreshAsync("Проверка и восстановление службы печати...", () => PrinterEngine.RestartSpooler(false, true));
                 }
                 else
@@ -160,7 +160,7 @@ namespace AuraPrint
             _lblSideMode = new TextBlock { Text = "Все пользователи", FontSize = 10.0, Foreground = B(ColTextMuted), VerticalAlignment = VerticalAlignment.Center };
             stampGrid.Children.Add(_lblSideMode);
             Button btnLogs = new Button { Content = "Логи", Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = B(ColBronzeDark), FontSize = 10.4, FontWeight = FontWeights.SemiBold, Cursor = System.Windows.Input.Cursors.Hand };
-            ApplySmoothButtonTemplate(btnLogs, 4, false, "#1A1918", 0.16);
+            ApplySmoothButtonTemplate(btnLogs, 4);
             btnLogs.Click += (s, e) => OpenFolder(AppMeta.DataDir);
             Grid.SetColumn(btnLogs, 1);
             stampGrid.Children.Add(btnLogs);
@@ -233,7 +233,7 @@ namespace AuraPrint
             navContent.Children.Add(badgeBg);
 
             btn.Content = navContent;
-            ApplySmoothButtonTemplate(btn, 9, false, "#1A1918", 0.16);
+            ApplySmoothButtonTemplate(btn, 9);
             btn.Click += (s, e) => SwitchTab(idx);
             _navItems.Add(btn);
             return btn;
@@ -278,7 +278,7 @@ namespace AuraPrint
             bannerGrid.Children.Add(_lblProgressPct);
 
             _btnBannerClose = new Button { Content = "✕", Width = 22, Height = 22, Margin = new Thickness(8, 0, 0, 0), Cursor = System.Windows.Input.Cursors.Hand, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = B(ColTextMuted), FontSize = 11.0, FontWeight = FontWeights.Bold, Visibility = Visibility.Collapsed };
-            ApplySmoothButtonTemplate(_btnBannerClose, 5, false, "#1A1918", 0.16);
+            ApplySmoothButtonTemplate(_btnBannerClose, 5);
             _btnBannerClose.Click += (s, e) => _activityBanner.Visibility = Visibility.Collapsed;
             Grid.SetColumn(_btnBannerClose, 3);
             bannerGrid.Children.Add(_btnBannerClose);

@@ -287,7 +287,7 @@ namespace AuraPrint
 
         private static System.Windows.Media.Geometry BuildArcGeometry(double cx, double cy, double r, int percent)
         {
-            double clamped = Math.Max(2, Math.Min(99.5, (double)percent));
+            double clamped = Math.Max(2, Math.Min(99.5, percent));
             double angle = (clamped / 100.0) * 2.0 * Math.PI;
             double startAngle = -Math.PI / 2.0;
             double endAngle = startAngle + angle;
@@ -295,7 +295,7 @@ namespace AuraPrint
             var end = new Point(cx + r * Math.Cos(endAngle), cy + r * Math.Sin(endAngle));
 
             var figure = new PathFigure { StartPoint = start, IsClosed = false };
-            figure.Segments.Add(new ArcSegment(end, new Size(r, r), 0, clamped > 50 ? true : false, SweepDirection.Clockwise, true));
+            figure.Segments.Add(new ArcSegment(end, new Size(r, r), 0, clamped > 50, SweepDirection.Clockwise, true));
             return new PathGeometry { Figures = { figure } };
         }
 
@@ -399,7 +399,7 @@ namespace AuraPrint
             var sp = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             if (!string.IsNullOrEmpty(icoPath)) sp.Children.Add(MakeVectorIcon(icoPath, "#ECE8E1", 12.5, new Thickness(0, 0, 6, 0)));
             lbl = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }; sp.Children.Add(lbl); btn.Content = sp;
-            ApplySmoothButtonTemplate(btn, radius, true, "#1A1918", 0.16); return btn;
+            ApplySmoothButtonTemplate(btn, radius, true); return btn;
         }
 
         private static Button MakeAluminumButton(string icoPath, string text, double height, double radius)
@@ -409,13 +409,13 @@ namespace AuraPrint
             if (!string.IsNullOrEmpty(icoPath)) sp.Children.Add(MakeVectorIcon(icoPath, "#4A4640", 12, string.IsNullOrEmpty(text) ? new Thickness(0) : new Thickness(0, 0, 5, 0)));
             if (!string.IsNullOrEmpty(text)) sp.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
             btn.Content = sp;
-            ApplySmoothButtonTemplate(btn, radius, false, "#1A1918", 0.16); return btn;
+            ApplySmoothButtonTemplate(btn, radius); return btn;
         }
 
         private static Button MakeWinBtn(string sym, bool isClose = false)
         {
             var btn = new Button { Content = sym, Width = 26, Height = 26, Margin = new Thickness(1, 0, 0, 0), Cursor = Cursors.Hand, Background = Brushes.Transparent, BorderBrush = Brushes.Transparent, Foreground = B(isClose ? ColLedRed : ColTextMuted), FontSize = 11, FontWeight = FontWeights.Bold };
-            ApplySmoothButtonTemplate(btn, 6, false, "#1A1918", 0.16); return btn;
+            ApplySmoothButtonTemplate(btn, 6); return btn;
         }
     }
 }

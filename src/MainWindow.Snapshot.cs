@@ -62,14 +62,13 @@ namespace AuraPrint
                 Cursor = Cursors.Hand,
                 Padding = new Thickness(6, 2, 6, 2)
             };
-            Button btnToggleLog = _btnToggleLog!;
-            ApplySmoothButtonTemplate(btnToggleLog, 4, false, "#1A1918", 0.16);
+            ApplySmoothButtonTemplate(_btnToggleLog, 4);
             _btnToggleLog.Click += delegate
             {
                 _logExpanded = !_logExpanded;
-                _logRowDef!.Height = new GridLength(_logExpanded ? 156 : 29);
-                _logDrawerBody!.Visibility = _logExpanded ? Visibility.Visible : Visibility.Collapsed;
-                _btnToggleLog!.Content = _logExpanded ? "Журнал ▼" : "Журнал ▲";
+                _logRowDef.Height = new GridLength(_logExpanded ? 156 : 29);
+                _logDrawerBody.Visibility = _logExpanded ? Visibility.Visible : Visibility.Collapsed;
+                _btnToggleLog.Content = _logExpanded ? "Журнал ▼" : "Журнал ▲";
             };
             Grid.SetColumn(_btnToggleLog, 1);
             logHeaderGrid.Children.Add(_btnToggleLog);
@@ -120,66 +119,66 @@ namespace AuraPrint
             int guarded = physical.Count(p => p.IsGuarded);
 
             string subnets = _snap.ActiveSubnets.Count > 0 ? string.Join(" · ", _snap.ActiveSubnets) : "Нет активной сети";
-            _lblTopSubtitle!.Text = Environment.MachineName + " · " + subnets;
+            _lblTopSubtitle.Text = Environment.MachineName + " · " + subnets;
             
-            _dotTopStatus!.Fill = B(AppMeta.IsAdmin() ? ColLedGreen : ColLedAmber);
-            _lblTopStatus!.Text = AppMeta.IsAdmin() ? "Администратор · Полный доступ" : "Ограниченный режим";
+            _dotTopStatus.Fill = B(AppMeta.IsAdmin() ? ColLedGreen : ColLedAmber);
+            _lblTopStatus.Text = AppMeta.IsAdmin() ? "Администратор · Полный доступ" : "Ограниченный режим";
 
-            _lblHealthPct!.Text = _snap.HealthScore + "%";
+            _lblHealthPct.Text = _snap.HealthScore + "%";
             string c = _snap.HealthScore >= 85 ? ColLedGreen : (_snap.HealthScore >= 55 ? ColBronze : ColLedRed);
-            _healthArcPath!.Stroke = B(c);
-            _healthArcPath!.Data = BuildArcGeometry(39, 39, 31, _snap.HealthScore);
+            _healthArcPath.Stroke = B(c);
+            _healthArcPath.Data = BuildArcGeometry(39, 39, 31, _snap.HealthScore);
 
             // Автоматический Hero-статус
             if (_snap.HealthScore >= 90)
             {
-                _lblHeroStatus!.Text = "Все сетевые принтеры защищены и готовы";
-                _lblHeroSub!.Text = "Порты стабильны, служба печати Spooler активна, фоновый сторож контролирует связь.";
+                _lblHeroStatus.Text = "Все сетевые принтеры защищены и готовы";
+                _lblHeroSub.Text = "Порты стабильны, служба печати Spooler активна, фоновый сторож контролирует связь.";
             }
             else if (_snap.HealthScore >= 65)
             {
-                _lblHeroStatus!.Text = "Печать работает, но защиту стоит усилить";
-                _lblHeroSub!.Text = "Нажмите «Сделать всё стабильно (1 клик)» — программа включит сторож и проверит все порты.";
+                _lblHeroStatus.Text = "Печать работает, но защиту стоит усилить";
+                _lblHeroSub.Text = "Нажмите «Сделать всё стабильно (1 клик)» — программа включит сторож и проверит все порты.";
             }
             else
             {
-                _lblHeroStatus!.Text = "Обнаружен риск периодического отвала принтера";
-                _lblHeroSub!.Text = "Нажмите одну кнопку справа: AURAPrint уберёт WSD/IPv6, закрепит IPv4 и включит авто-сторож.";
+                _lblHeroStatus.Text = "Обнаружен риск периодического отвала принтера";
+                _lblHeroSub.Text = "Нажмите одну кнопку справа: AURAPrint уберёт WSD/IPv6, закрепит IPv4 и включит авто-сторож.";
             }
 
-            _kpiTotalVal!.Text = total.ToString();
-            _kpiStableVal!.Text = stable + " / " + total;
-            _kpiGuardVal!.Text = guarded.ToString();
-            _kpiSpoolVal!.Text = _snap.SpoolerStatus.Equals("Running", StringComparison.OrdinalIgnoreCase) ? "Работает" : "Остановлен";
-            _kpiSpoolVal!.Foreground = B(_snap.SpoolerStatus.Equals("Running", StringComparison.OrdinalIgnoreCase) ? ColLedGreen : ColLedRed);
+            _kpiTotalVal.Text = total.ToString();
+            _kpiStableVal.Text = stable + " / " + total;
+            _kpiGuardVal.Text = guarded.ToString();
+            _kpiSpoolVal.Text = _snap.SpoolerStatus.Equals("Running", StringComparison.OrdinalIgnoreCase) ? "Работает" : "Остановлен";
+            _kpiSpoolVal.Foreground = B(_snap.SpoolerStatus.Equals("Running", StringComparison.OrdinalIgnoreCase) ? ColLedGreen : ColLedRed);
 
             SetBadge(_badgePrinters, total > 0 ? total.ToString() : "");
             SetBadge(_badgeDrv, _snap.Drivers.Count > 0 ? _snap.Drivers.Count.ToString() : "");
 
             if (_snap.WatchdogTask.Installed)
             {
-                _dotSideGuard!.Fill = B(ColLedGreen);
-                _lblSideGuardStatus!.Text = "Активен · " + guarded + " принт. (" + _snap.WatchdogTask.State + ")";
-                _lblSideGuardBtn!.Text = "Отключить сторож";
+                _dotSideGuard.Fill = B(ColLedGreen);
+                _lblSideGuardStatus.Text = "Активен · " + guarded + " принт. (" + _snap.WatchdogTask.State + ")";
+                _lblSideGuardBtn.Text = "Отключить сторож";
             }
             else
             {
-                _dotSideGuard!.Fill = B(ColLedAmber);
-                _lblSideGuardStatus!.Text = "Не включён · 1 клик";
-                _lblSideGuardBtn!.Text = "Включить сторож";
+                _dotSideGuard.Fill = B(ColLedAmber);
+                _lblSideGuardStatus.Text = "Не включён · 1 клик";
+                _lblSideGuardBtn.Text = "Включить сторож";
             }
 
             if (_snap.GlobalAlerts.Count > 0)
             {
-                _lblAlertStrip!.Text = string.Join("\n", _snap.GlobalAlerts.Take(3).Select(a => "• " + a));
-                _alertStrip!.Visibility = Visibility.Visible;
+                _lblAlertStrip.Text = string.Join("\n", _snap.GlobalAlerts.Take(3).Select(a => "• " + a));
+                _alertStrip.Visibility = Visibility.Visible;
             }
             else
             {
-                _alertStrip!.Visibility = Visibility.Collapsed;
+                _alertStrip.Visibility = Visibility.Collapsed;
             }
 
-            _printerCardsPanel!.Children.Clear();
+            _printerCardsPanel.Children.Clear();
             if (total == 0)
             {
                 _printerCardsPanel.Children.Add(new TextBlock
@@ -198,7 +197,7 @@ namespace AuraPrint
                 }
             }
 
-            string cur = _cmbTargetPrinter!.SelectedItem != null ? _cmbTargetPrinter.SelectedItem.ToString()! : "";
+            string cur = _cmbTargetPrinter.SelectedItem != null ? _cmbTargetPrinter.SelectedItem.ToString() : "";
             _cmbTargetPrinter.Items.Clear();
             foreach (var p in physical) _cmbTargetPrinter.Items.Add(p.Name);
             if (!string.IsNullOrEmpty(cur) && _cmbTargetPrinter.Items.Contains(cur))
@@ -206,27 +205,27 @@ namespace AuraPrint
             else if (_cmbTargetPrinter.Items.Count > 0)
                 _cmbTargetPrinter.SelectedIndex = 0;
 
-            _cmbInstalledDrivers!.Items.Clear();
+            _cmbInstalledDrivers.Items.Clear();
             foreach (var d in _snap.Drivers) _cmbInstalledDrivers.Items.Add(d.Name);
             UpdateSelectedPrinterDriverUi();
 
             var cfg = AppConfig.Load();
-            _chkTrackIp!.IsChecked = cfg.AutoTrackIp;
-            _chkFixOffline!.IsChecked = cfg.AutoFixOffline;
-            _chkFixSpooler!.IsChecked = cfg.AutoRestartSpooler;
-            _chkClearJobs!.IsChecked = cfg.AutoClearStuckJobs;
-            _chkKeepDefault!.IsChecked = cfg.KeepDefaultPrinter;
-            _txtInterval!.Text = cfg.CheckIntervalMinutes.ToString();
+            _chkTrackIp.IsChecked = cfg.AutoTrackIp;
+            _chkFixOffline.IsChecked = cfg.AutoFixOffline;
+            _chkFixSpooler.IsChecked = cfg.AutoRestartSpooler;
+            _chkClearJobs.IsChecked = cfg.AutoClearStuckJobs;
+            _chkKeepDefault.IsChecked = cfg.KeepDefaultPrinter;
+            _txtInterval.Text = cfg.CheckIntervalMinutes.ToString();
 
-            _lblSmbFixState!.Text = _snap.SmbRpcFixApplied
+            _lblSmbFixState.Text = _snap.SmbRpcFixApplied
                 ? "Статус: ВКЛЮЧЁН — ошибки Windows 11 SMB/RPC (0x0000011b / 0x00000709) заблокированы."
                 : "Статус: не применён — включите, если не подключаются общие принтеры с других ПК Windows.";
-            _lblSmbFixBtn!.Text = _snap.SmbRpcFixApplied ? "Откатить фикс RPC" : "Применить фикс Win 11 RPC";
+            _lblSmbFixBtn.Text = _snap.SmbRpcFixApplied ? "Откатить фикс RPC" : "Применить фикс Win 11 RPC";
 
             var rh = physical.Where(p => !string.IsNullOrEmpty(p.DetectedIp) || !string.IsNullOrEmpty(p.DetectedMac))
                 .Select(p => p.Name + "  |  IP: " + (string.IsNullOrEmpty(p.DetectedIp) ? "-" : p.DetectedIp) + "  |  MAC: " + (string.IsNullOrEmpty(p.DetectedMac) ? "-" : p.DetectedMac))
                 .ToList();
-            _lblRouterHint!.Text = rh.Count > 0 ? string.Join("\n", rh) : "Нет сетевых принтеров с MAC/IP.";
+            _lblRouterHint.Text = rh.Count > 0 ? string.Join("\n", rh) : "Нет сетевых принтеров с MAC/IP.";
         }
 
         // ПАНЕЛЬ ПРИНТЕРА
@@ -321,20 +320,20 @@ namespace AuraPrint
 
         private void UpdateSelectedPrinterDriverUi()
         {
-            string sel = _cmbTargetPrinter!.SelectedItem != null ? _cmbTargetPrinter.SelectedItem.ToString()! : "";
+            string sel = _cmbTargetPrinter.SelectedItem != null ? _cmbTargetPrinter.SelectedItem.ToString() : "";
             var p = _snap.Printers.FirstOrDefault(x => x.Name == sel);
             if (p != null)
             {
-                _lblCurDriverInfo!.Text = "Текущий драйвер: " + p.DriverName + (p.IsIppOnlyDriver ? "  (базовый — лучше фирменный)" : "  (фирменный)");
-                if (_cmbInstalledDrivers!.Items.Contains(p.DriverName)) _cmbInstalledDrivers.SelectedItem = p.DriverName;
+                _lblCurDriverInfo.Text = "Текущий драйвер: " + p.DriverName + (p.IsIppOnlyDriver ? "  (базовый — лучше фирменный)" : "  (фирменный)");
+                if (_cmbInstalledDrivers.Items.Contains(p.DriverName)) _cmbInstalledDrivers.SelectedItem = p.DriverName;
                 var vendor = DriverEngine.GetVendorPortal(p.Name + " " + p.DetectedHostname);
                 string shortT = vendor.Item1.Contains("Canon") ? "Сайт Canon (UFR II x64)" : (vendor.Item1.Contains("HP") ? "Сайт HP (Universal)" : (vendor.Item1.Contains("Kyocera") ? "Сайт Kyocera (KX)" : (vendor.Item1.Length > 28 ? vendor.Item1.Substring(0, 28) + "…" : vendor.Item1)));
-                _lblVendorPortal!.Text = shortT;
-                _btnVendorPortal!.ToolTip = vendor.Item1 + "\n" + vendor.Item2;
+                _lblVendorPortal.Text = shortT;
+                _btnVendorPortal.ToolTip = vendor.Item1 + "\n" + vendor.Item2;
             }
             else
             {
-                _lblCurDriverInfo!.Text = "Выберите принтер.";
+                _lblCurDriverInfo.Text = "Выберите принтер.";
             }
         }
 

@@ -135,7 +135,7 @@ namespace AuraPrint
             _brushedHeader = CreateBrushedTitaniumBrush(246, 237, 240, 3);
             _brushedSidebar = CreateBrushedTitaniumBrush(240, 232, 236, 4);
 
-            Title = "AURA Print v2.0 PRO";
+            Title = AppMeta.AppTitle + " " + AppMeta.Badge;
             Rect wa = SystemParameters.WorkArea;
             Width = Math.Min(1100, Math.Max(980, wa.Width - 40));
             Height = Math.Min(700, Math.Max(620, wa.Height - 40));

@@ -1284,9 +1284,9 @@ namespace AuraPrint
         public static TaskStatusInfo GetWatchdogTaskStatus()
         {
             string psCheck =
-                "$t = Get-ScheduledTask -TaskName " + PsQuote("AURAPrint_Watchdog") + " -ErrorAction SilentlyContinue\r\n" +
+                "$t = Get-ScheduledTask -TaskName " + PsQuote(AppMeta.TaskName) + " -ErrorAction SilentlyContinue\r\n" +
                 "if (-not $t) { Write-Output 'NONE' } else {\r\n" +
-                "  $i = Get-ScheduledTaskInfo -TaskName " + PsQuote("AURAPrint_Watchdog") + " -ErrorAction SilentlyContinue\r\n" +
+                "  $i = Get-ScheduledTaskInfo -TaskName " + PsQuote(AppMeta.TaskName) + " -ErrorAction SilentlyContinue\r\n" +
                 "  $lr = if ($i -and $i.LastRunTime -and $i.LastRunTime.Year -gt 2000) { $i.LastRunTime.ToString('yyyy-MM-dd HH:mm:ss') } else { 'Ожидает запуска' }\r\n" +
                 "  $nr = if ($i -and $i.NextRunTime -and $i.NextRunTime.Year -gt 2000) { $i.NextRunTime.ToString('yyyy-MM-dd HH:mm:ss') } else { '-' }\r\n" +
                 "  Write-Output ('OK|' + $t.State + '|' + $lr + '|' + $nr)\r\n" +
@@ -1314,7 +1314,7 @@ namespace AuraPrint
 
             string script =
                 "$ErrorActionPreference = 'Stop'\r\n" +
-                "$taskName = " + PsQuote("AURAPrint_Watchdog") + "\r\n" +
+                "$taskName = " + PsQuote(AppMeta.TaskName) + "\r\n" +
                 "$exe = " + PsQuote(launcherPath) + "\r\n" +
                 "$wd = " + PsQuote(scriptDir) + "\r\n" +
                 "$action = New-ScheduledTaskAction -Execute $exe -Argument '--watchdog-once' -WorkingDirectory $wd\r\n" +
@@ -1345,7 +1345,7 @@ namespace AuraPrint
 
         public static ActionResult RemoveWatchdogTask()
         {
-            string script = "if (Get-ScheduledTask -TaskName " + PsQuote("AURAPrint_Watchdog") + " -ErrorAction SilentlyContinue) { Unregister-ScheduledTask -TaskName " + PsQuote("AURAPrint_Watchdog") + " -Confirm:$false }; Write-Output 'OK'";
+            string script = "if (Get-ScheduledTask -TaskName " + PsQuote(AppMeta.TaskName) + " -ErrorAction SilentlyContinue) { Unregister-ScheduledTask -TaskName " + PsQuote(AppMeta.TaskName) + " -Confirm:$false }; Write-Output 'OK'";
             var r = RunPowerShell(script, 20000);
             if (r.Item1 != 0) return ActionResult.Fail("Не удалось отключить сторож: " + r.Item3);
             AppMeta.AppendLogFile("Removed watchdog task");

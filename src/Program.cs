@@ -46,7 +46,7 @@ namespace AuraPrint
             catch (Exception ex)
             {
                 AppMeta.AppendLogFile("FATAL: " + ex);
-                try { MessageBox.Show("Ошибка запуска AURAPrint:\n" + ex.Message, "AURA Print", MessageBoxButton.OK, MessageBoxImage.Error); }
+                try { MessageBox.Show("Ошибка запуска AURAPrint:\n" + ex.Message, AppMeta.AppTitle, MessageBoxButton.OK, MessageBoxImage.Error); }
                 catch { }
                 return 1;
             }
