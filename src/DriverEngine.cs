@@ -475,8 +475,8 @@ namespace AuraPrint
                     if (manufacturers.Contains(currentSec) && clean.Contains("="))
                     {
                         string val = clean.Substring(0, clean.IndexOf('=')).Trim().Trim('"');
-                        string unres = Regex.Replace(val, "%([^%]+)%", m => strings.ContainsKey(m.Groups[1].Value) ? strings[m.Groups[1].Value] : m.Value).Trim().Trim('"');
-                        if (!string.IsNullOrEmpty(unres) && !models.Contains(unres)) models.Add(unres);
+                        string model = Regex.Replace(val, "%([^%]+)%", m => strings.ContainsKey(m.Groups[1].Value) ? strings[m.Groups[1].Value] : m.Value).Trim().Trim('"');
+                        if (!string.IsNullOrEmpty(model) && !models.Contains(model)) models.Add(model);
                     }
                 }
             }
@@ -487,8 +487,8 @@ namespace AuraPrint
         private static string PickBestDriver(List<string> candidates, string hint)
         {
             if (candidates == null || candidates.Count == 0) return "";
-            string hInt = (hint ?? "").ToLowerInvariant();
-            string[] tokens = Regex.Split(hInt, "[\\s\\-_/]+").Where(t => t.Length >= 3 && t.Any(char.IsDigit)).ToArray();
+            string lowerHint = (hint ?? "").ToLowerInvariant();
+            string[] tokens = Regex.Split(lowerHint, "[\\s\\-_/]+").Where(t => t.Length >= 3 && t.Any(char.IsDigit)).ToArray();
 
             foreach (string c in candidates)
             {

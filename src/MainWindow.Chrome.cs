@@ -138,8 +138,8 @@ namespace AuraPrint
             _btnSideGuard.HorizontalAlignment = HorizontalAlignment.Stretch;
             _btnSideGuard.Click += async (s, e) =>
             {
-                bool anyT = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks", AppMeta.TaskName));
-                if (anyT)
+                bool taskInstalled = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks", AppMeta.TaskName));
+                if (taskInstalled)
                 {
                     var r = MessageBox.Show("Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", AppMeta.AppTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (r == MessageBoxResult.Yes) await RunActionWithRefreshAsync("Проверка и восстановление службы печати...", () => PrinterEngine.RestartSpooler(false, true));

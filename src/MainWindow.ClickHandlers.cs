@@ -16,7 +16,7 @@ namespace AuraPrint
 {
     public partial class MainWindow : Window
     {
-        private async void OnSaveTargetPrinterProfileClick(object sender, RoutedEventArgs e)
+        private async void OnApplyDriverClick(object sender, RoutedEventArgs e)
         {
             string prn = (_cmbTargetPrinter.SelectedItem ?? "").ToString();
             string drv = (_cmbInstalledDrivers.SelectedItem ?? "").ToString();

@@ -117,7 +117,7 @@ namespace AuraPrint
         private static void OpenUrl(string url) { try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); } catch { } }
         private static void OpenFolder(string path) { try { if (!Directory.Exists(path)) Directory.CreateDirectory(path); Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = $"\"{path}\"", UseShellExecute = true }); } catch { } }
 
-        private async void OnOneClick(object s, RoutedEventArgs e)
+        private async void OnLoaded(object s, RoutedEventArgs e)
         {
             await RefreshAllAsync();
             if (!string.IsNullOrWhiteSpace(_captureDir))
@@ -131,7 +131,7 @@ namespace AuraPrint
         private static List<DiscoveredPrinter> DoQuietScan() => PrinterEngine.ScanLocalNetworkPrinters(null);
         private static string DoBuildDiagText() => PrinterEngine.BuildFullDiagnosticText();
 
-        private async void OnWatchdog(object s, RoutedEventArgs e) => await RefreshWatchdogMode();
+        private async void OnWatchdog(object s, RoutedEventArgs e) => await ToggleWatchdogAsync();
         private async void OnAutopilot(object s, RoutedEventArgs e) => await QuickConnectAsync();
         private async void OnRefresh(object s, RoutedEventArgs e) => await RefreshAllAsync();
         private async void OnFix(object s, RoutedEventArgs e) => await RunActionWithRefreshAsync("Перезапуск службы печати и очистка очереди...", () => PrinterEngine.RestartSpooler(true, true));

@@ -126,7 +126,7 @@ namespace AuraPrint
             await RunActionWithRefreshAsync("Восстановление парка", () => PrinterEngine.ImportAndApplyProfile(pick));
         }
 
-        /// <summary>Обновляет вкладку «Диагностика».</summary>
+        /// <summary>Обновляет диагностический паспорт в поле вкладки «Ремонт и Сторож».</summary>
         private async Task LoadDiagnosticsTextAsync()
         {
             _txtDiagBox.Text = "Обработка...";

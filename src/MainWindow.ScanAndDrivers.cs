@@ -22,7 +22,7 @@ namespace AuraPrint {
             await RunActionWithRefreshAsync("Стабилизация принтера «" + p.Name + "»...", () => PrinterEngine.InstallWatchdogTask(AppConfig.Load().CheckIntervalMinutes));
         }
 
-        private async Task RefreshWatchdogMode() {
+        private async Task ToggleWatchdogAsync() {
             var cfg = AppConfig.Load();
             if (_snap.WatchdogTask.Installed) {
                 await RunActionWithRefreshAsync("Отключение фонового сторожа...", () => PrinterEngine.RemoveWatchdogTask());

@@ -222,10 +222,10 @@ namespace AuraPrint
                 : "Статус: не применён — включите, если не подключаются общие принтеры с других ПК Windows.";
             _lblSmbFixBtn.Text = _snap.SmbRpcFixApplied ? "Откатить фикс RPC" : "Применить фикс Win 11 RPC";
 
-            var rh = physical.Where(p => !string.IsNullOrEmpty(p.DetectedIp) || !string.IsNullOrEmpty(p.DetectedMac))
+            var routerHints = physical.Where(p => !string.IsNullOrEmpty(p.DetectedIp) || !string.IsNullOrEmpty(p.DetectedMac))
                 .Select(p => p.Name + "  |  IP: " + (string.IsNullOrEmpty(p.DetectedIp) ? "-" : p.DetectedIp) + "  |  MAC: " + (string.IsNullOrEmpty(p.DetectedMac) ? "-" : p.DetectedMac))
                 .ToList();
-            _lblRouterHint.Text = rh.Count > 0 ? string.Join("\n", rh) : "Нет сетевых принтеров с MAC/IP.";
+            _lblRouterHint.Text = routerHints.Count > 0 ? string.Join("\n", routerHints) : "Нет сетевых принтеров с MAC/IP.";
         }
 
         // ПАНЕЛЬ ПРИНТЕРА
@@ -327,8 +327,8 @@ namespace AuraPrint
                 _lblCurDriverInfo.Text = "Текущий драйвер: " + p.DriverName + (p.IsIppOnlyDriver ? "  (базовый — лучше фирменный)" : "  (фирменный)");
                 if (_cmbInstalledDrivers.Items.Contains(p.DriverName)) _cmbInstalledDrivers.SelectedItem = p.DriverName;
                 var vendor = DriverEngine.GetVendorPortal(p.Name + " " + p.DetectedHostname);
-                string shortT = vendor.Item1.Contains("Canon") ? "Сайт Canon (UFR II x64)" : (vendor.Item1.Contains("HP") ? "Сайт HP (Universal)" : (vendor.Item1.Contains("Kyocera") ? "Сайт Kyocera (KX)" : (vendor.Item1.Length > 28 ? vendor.Item1.Substring(0, 28) + "…" : vendor.Item1)));
-                _lblVendorPortal.Text = shortT;
+                string shortTitle = vendor.Item1.Contains("Canon") ? "Сайт Canon (UFR II x64)" : (vendor.Item1.Contains("HP") ? "Сайт HP (Universal)" : (vendor.Item1.Contains("Kyocera") ? "Сайт Kyocera (KX)" : (vendor.Item1.Length > 28 ? vendor.Item1.Substring(0, 28) + "…" : vendor.Item1)));
+                _lblVendorPortal.Text = shortTitle;
                 _btnVendorPortal.ToolTip = vendor.Item1 + "\n" + vendor.Item2;
             }
             else

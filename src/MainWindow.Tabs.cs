@@ -188,7 +188,7 @@ namespace AuraPrint
             StackPanel drvActions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             Button btnApplyDrv = MakeBronzeObsidianButton(IcoCheck, "Применить драйвер", 30, 7, out _);
             btnApplyDrv.Margin = new Thickness(0, 0, 6, 0);
-            btnApplyDrv.Click += OnSaveTargetPrinterProfileClick;
+            btnApplyDrv.Click += OnApplyDriverClick;
             drvActions.Children.Add(btnApplyDrv);
             _btnVendorPortal = MakeGraphiteButton(IcoLink, "Сайт производителя", 30, 7, out _lblVendorPortal);
             _btnVendorPortal.Click += (s, e) =>

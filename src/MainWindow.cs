@@ -161,7 +161,7 @@ namespace AuraPrint
 
             ApplyIndustrialStyles();
             BuildLayout();
-            Loaded += OnOneClick;
+            Loaded += OnLoaded;
         }
 
         private void ApplyIndustrialStyles()

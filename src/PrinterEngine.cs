@@ -809,11 +809,11 @@ namespace AuraPrint
                 string ip = h.Item1;
                 var ipp = h.Item3 ? ProbeIpp(ip, 631, "/ipp/print", 1800) : new IppProbeResult();
                 string host = ReverseDns(ip);
-                bool canon = TcpProbe(ip, 80, 400).Item1;
-                bool rps = TcpProbe(ip, 8000, 400).Item1;
+                bool port80Open = TcpProbe(ip, 80, 400).Item1;
+                bool port8000Open = TcpProbe(ip, 8000, 400).Item1;
 
                 string modelName = !string.IsNullOrEmpty(ipp.Model) ? ipp.Model : (!string.IsNullOrEmpty(ipp.Name) ? ipp.Name : (!string.IsNullOrEmpty(host) ? host : ("Сетевой принтер " + ip)));
-                string web = (rps && (modelName + host).ToLowerInvariant().Contains("canon")) ? ("http://" + ip + ":8000/rps/") : (canon ? ("http://" + ip + "/") : "");
+                string web = (port8000Open && (modelName + host).ToLowerInvariant().Contains("canon")) ? ("http://" + ip + ":8000/rps/") : (port80Open ? ("http://" + ip + "/") : "");
 
                 discovered.Add(new DiscoveredPrinter
                 {
@@ -1153,23 +1153,23 @@ namespace AuraPrint
             }
             else
             {
-                string pName = "AURA_TCP_" + ip + "_" + portNumber;
+                string portName = "AURA_TCP_" + ip + "_" + portNumber;
                 if (string.IsNullOrWhiteSpace(targetName)) targetName = "Network Printer (" + ip + ")";
 
                 string tcpScript = "$ErrorActionPreference = 'Stop'\r\n" +
-                                   "$pName = " + PsQuote(targetName) + "\r\n" +
-                                   "$portName = " + PsQuote(pName) + "\r\n" +
+                                   "$name = " + PsQuote(targetName) + "\r\n" +
+                                   "$portName = " + PsQuote(portName) + "\r\n" +
                                    "$ip = " + PsQuote(ip) + "\r\n" +
                                    "$drv = " + PsQuote(driverName) + "\r\n" +
                                    "$portNum = " + portNumber + "\r\n" +
                                    "if (-not (Get-PrinterPort -Name $portName -ErrorAction SilentlyContinue)) { Add-PrinterPort -Name $portName -PrinterHostAddress $ip -PortNumber $portNum -ErrorAction Stop }\r\n" +
-                                   "if (Get-Printer -Name $pName -ErrorAction SilentlyContinue) { Set-Printer -Name $pName -PortName $portName -DriverName $drv -ErrorAction Stop; Write-Output 'UPDATED' }\r\n" +
-                                   "else { Add-Printer -Name $pName -DriverName $drv -PortName $portName -ErrorAction Stop; Write-Output 'CREATED' }";
+                                   "if (Get-Printer -Name $name -ErrorAction SilentlyContinue) { Set-Printer -Name $name -PortName $portName -DriverName $drv -ErrorAction Stop; Write-Output 'UPDATED' }\r\n" +
+                                   "else { Add-Printer -Name $name -DriverName $drv -PortName $portName -ErrorAction Stop; Write-Output 'CREATED' }";
                 var r = RunPowerShell(tcpScript);
                 if (r.Item1 != 0) return ActionResult.Fail("Не удалось настроить TCP/IP порт (" + ip + ":" + portNumber + "): " + (string.IsNullOrEmpty(r.Item3) ? r.Item2 : r.Item3), details.ToArray());
 
-                DisableTcpIpSnmpInRegistry(pName, ip, portNumber);
-                details.Add("Настроен Standard TCP/IP порт «" + pName + "» (" + ip + ":" + portNumber + ", RAW, SNMP отключён).");
+                DisableTcpIpSnmpInRegistry(portName, ip, portNumber);
+                details.Add("Настроен Standard TCP/IP порт «" + portName + "» (" + ip + ":" + portNumber + ", RAW, SNMP отключён).");
                 details.Add("Активный драйвер: " + driverName);
             }
 
