@@ -200,7 +200,7 @@ namespace AuraPrint
             return false;
         }
 
-        public static System.Tuple<int, string, string> RunPowerShell(string script, int timeoutMs = 45000)
+        public static Tuple<int, string, string> RunPowerShell(string script, int timeoutMs = 45000)
         {
             string tempPath = Path.Combine(Path.GetTempPath(), "auraprint_" + Guid.NewGuid().ToString("N") + ".ps1");
             try
@@ -237,17 +237,17 @@ namespace AuraPrint
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch { }
-                        return System.Tuple.Create(-1, outSb.ToString().Trim(), "Timeout waiting for PowerShell");
+                        return Tuple.Create(-1, outSb.ToString().Trim(), "Timeout waiting for PowerShell");
                     }
                     // WaitForExit(timeoutMs) alone does not guarantee that the async output
                     // handlers have finished; this parameterless overload waits for them.
                     p.WaitForExit();
-                    return System.Tuple.Create(p.ExitCode, outSb.ToString().Trim(), errSb.ToString().Trim());
+                    return Tuple.Create(p.ExitCode, outSb.ToString().Trim(), errSb.ToString().Trim());
                 }
             }
             catch (Exception ex)
             {
-                return System.Tuple.Create(-1, "", ex.Message);
+                return Tuple.Create(-1, "", ex.Message);
             }
             finally
             {
@@ -259,7 +259,7 @@ namespace AuraPrint
 
         #region System & Network Probe Utilities
 
-        public static System.Tuple<int, string, string> RunExe(string file, string args, int timeoutMs = 60000)
+        public static Tuple<int, string, string> RunExe(string file, string args, int timeoutMs = 60000)
         {
             try
             {
@@ -279,14 +279,14 @@ namespace AuraPrint
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch { }
-                        return System.Tuple.Create(-1, outStr, "Timeout");
+                        return Tuple.Create(-1, outStr, "Timeout");
                     }
-                    return System.Tuple.Create(p.ExitCode, outStr.Trim(), errStr.Trim());
+                    return Tuple.Create(p.ExitCode, outStr.Trim(), errStr.Trim());
                 }
             }
             catch (Exception ex)
             {
-                return System.Tuple.Create(-1, "", ex.Message);
+                return Tuple.Create(-1, "", ex.Message);
             }
         }
 
@@ -327,9 +327,9 @@ namespace AuraPrint
             return map;
         }
 
-        public static List<System.Tuple<string, string, string>> GetActiveIpv4Interfaces()
+        public static List<Tuple<string, string, string>> GetActiveIpv4Interfaces()
         {
-            var result = new List<System.Tuple<string, string, string>>();
+            var result = new List<Tuple<string, string, string>>();
             try
             {
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
@@ -347,7 +347,7 @@ namespace AuraPrint
                         string[] octets = ip.Split('.');
                         if (octets.Length != 4) continue;
                         string base24 = octets[0] + "." + octets[1] + "." + octets[2] + ".0/24";
-                        result.Add(System.Tuple.Create(ni.Name, ip, base24));
+                        result.Add(Tuple.Create(ni.Name, ip, base24));
                     }
                 }
             }
@@ -383,7 +383,7 @@ namespace AuraPrint
             return "";
         }
 
-        public static System.Tuple<bool, double> TcpProbe(string ip, int port, int timeoutMs = 450)
+        public static Tuple<bool, double> TcpProbe(string ip, int port, int timeoutMs = 450)
         {
             var sw = Stopwatch.StartNew();
             try
@@ -395,12 +395,12 @@ namespace AuraPrint
                     {
                         try { client.EndConnect(ar); } catch { }
                         sw.Stop();
-                        return System.Tuple.Create(true, Math.Round(sw.Elapsed.TotalMilliseconds, 1));
+                        return Tuple.Create(true, Math.Round(sw.Elapsed.TotalMilliseconds, 1));
                     }
                 }
             }
             catch { }
-            return System.Tuple.Create(false, 0.0);
+            return Tuple.Create(false, 0.0);
         }
 
         public static IppProbeResult ProbeIpp(string ip, int port = 631, string path = "/ipp/print", int timeoutMs = 2000)
@@ -708,9 +708,9 @@ namespace AuraPrint
             return "Готов";
         }
 
-        private static Dictionary<string, System.Tuple<string, bool>> ReadTcpIpPortsRegistry()
+        private static Dictionary<string, Tuple<string, bool>> ReadTcpIpPortsRegistry()
         {
-            var map = new Dictionary<string, System.Tuple<string, bool>>(StringComparer.OrdinalIgnoreCase);
+            var map = new Dictionary<string, Tuple<string, bool>>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Monitors\Standard TCP/IP Port\Ports"))
@@ -725,7 +725,7 @@ namespace AuraPrint
                             int snmpV = 0;
                             object snmpObj = subK.GetValue("SNMP Enabled");
                             if (snmpObj != null) int.TryParse(snmpObj.ToString(), out snmpV);
-                            map[sub] = System.Tuple.Create(h, snmpV != 0);
+                            map[sub] = Tuple.Create(h, snmpV != 0);
                         }
                     }
                 }
@@ -734,7 +734,7 @@ namespace AuraPrint
             return map;
         }
 
-        public static System.Tuple<string, string> GetSpoolerInfo()
+        public static Tuple<string, string> GetSpoolerInfo()
         {
             try
             {
@@ -754,10 +754,10 @@ namespace AuraPrint
                         }
                     }
                     catch { }
-                    return System.Tuple.Create(status, startup);
+                    return Tuple.Create(status, startup);
                 }
             }
-            catch { return System.Tuple.Create("Unknown", "Unknown"); }
+            catch { return Tuple.Create("Unknown", "Unknown"); }
         }
 
         public static bool IsSmbRpcFixApplied()
@@ -792,14 +792,14 @@ namespace AuraPrint
 
             if (progress != null) progress("Сканирование подсети (" + scanIps.Count + " адресов)...");
 
-            var hits = new ConcurrentBag<System.Tuple<string, bool, bool, double>>();
+            var hits = new ConcurrentBag<Tuple<string, bool, bool, double>>();
             Parallel.ForEach(scanIps, new ParallelOptions { MaxDegreeOfParallelism = 64 }, ip =>
             {
                 var p9100 = TcpProbe(ip, 9100, 320);
                 var p631 = TcpProbe(ip, 631, 320);
                 if (p9100.Item1 || p631.Item1)
                 {
-                    hits.Add(System.Tuple.Create(ip, p9100.Item1, p631.Item1, p631.Item1 ? p631.Item2 : p9100.Item2));
+                    hits.Add(Tuple.Create(ip, p9100.Item1, p631.Item1, p631.Item1 ? p631.Item2 : p9100.Item2));
                 }
             });
 
@@ -1309,7 +1309,7 @@ namespace AuraPrint
         public static ActionResult InstallWatchdogTask(int intervalMinutes)
         {
             intervalMinutes = Math.Max(1, Math.Min(60, intervalMinutes));
-            string launcherPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string launcherPath = Process.GetCurrentProcess().MainModule.FileName;
             string scriptDir = Path.GetDirectoryName(launcherPath) ?? "";
 
             string script =
