@@ -109,7 +109,7 @@ namespace AuraPrint {
         }
 
         private async Task RunRestoreProfile() {
-            var dlg = new Microsoft.Win32.OpenFileDialog { Title = "Выберите файл профиля AURA (.aurap)", Filter = "Профили AURA|*.aurap|Все файлы|*.*" };
+            var dlg = new Microsoft.Win32.OpenFileDialog { Title = "Выберите файл профиля AURA (.json)", Filter = "Профили AURA|*.json|Все файлы|*.*" };
             if (dlg.ShowDialog() == true) { await RunActionWithRefreshAsync("Восстановление профиля конфигурации...", () => PrinterEngine.ImportAndApplyProfile(dlg.FileName)); }
         }
     }
