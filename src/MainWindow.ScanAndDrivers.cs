@@ -73,12 +73,12 @@ namespace AuraPrint {
             } finally { SetBusy(false, null, true); }
         }
 
-        private async void OnInstallDrv(object s, RoutedEventArgs e, OnlineDriverItem captured) {
+        private async void OnInstallDrv(object s, RoutedEventArgs e, OnlineDriverItem driver) {
             var prn = _cmbTargetPrinter.SelectedItem != null ? _cmbTargetPrinter.SelectedItem.ToString() : "";
-            if (captured.Source == "Windows Update") {
-                await RunActionWithRefreshAsync("Установка через Windows Update...", () => DriverEngine.InstallWindowsUpdateDriver(captured.Id));
+            if (driver.Source == "Windows Update") {
+                await RunActionWithRefreshAsync("Установка через Windows Update...", () => DriverEngine.InstallWindowsUpdateDriver(driver.Id));
             } else {
-                await RunActionWithRefreshAsync("Скачивание и установка WHQL-драйвера...", () => DriverEngine.InstallCatalogDriver(captured.Id, prn, false, msg => AppendLog(msg)));
+                await RunActionWithRefreshAsync("Скачивание и установка WHQL-драйвера...", () => DriverEngine.InstallCatalogDriver(driver.Id, prn, false, msg => AppendLog(msg)));
             }
         }
 
