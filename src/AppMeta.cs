@@ -136,15 +136,16 @@ namespace AuraPrint
             PreferredDefaultPrinter = "";
         }
 
-        public void Save()
+        public bool Save()
         {
             try
             {
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 4194304 };
                 string json = ser.Serialize(this);
                 File.WriteAllText(AppMeta.ConfigPath, json, new System.Text.UTF8Encoding(false));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         public static AppConfig Load()

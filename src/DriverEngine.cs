@@ -299,7 +299,7 @@ namespace AuraPrint
                 {
                     var sw = SwitchPrinterDriver(targetPrinterName, best, true);
                     details.AddRange(sw.Details);
-                    return new ActionResult { Ok = sw.Ok, Message = "Драйвер «" + best + "» установлен и применён!", Details = details };
+                    return new ActionResult { Ok = sw.Ok, Message = sw.Ok ? "Драйвер «" + best + "» установлен и применён!" : sw.Message, Details = details };
                 }
                 return ActionResult.Success("Установлены драйверы: " + string.Join(", ", added), details.ToArray());
             }
@@ -396,7 +396,7 @@ namespace AuraPrint
             {
                 var sw = SwitchPrinterDriver(targetPrinterName, registered, true);
                 details.AddRange(sw.Details);
-                return new ActionResult { Ok = sw.Ok, Message = "Драйвер «" + registered + "» установлен и применён к «" + targetPrinterName + "»!", Details = details };
+                return new ActionResult { Ok = sw.Ok, Message = sw.Ok ? "Драйвер «" + registered + "» установлен и применён к «" + targetPrinterName + "»!" : sw.Message, Details = details };
             }
 
             string displayName = string.IsNullOrEmpty(registered) ? added + " INF" : registered;

@@ -30,7 +30,7 @@ namespace AuraPrint
             int interval = 2;
             if (!int.TryParse(_txtInterval.Text, out interval)) interval = 2;
             cfg.CheckIntervalMinutes = Math.Max(1, Math.Min(60, interval));
-            cfg.Save();
+            if (!cfg.Save()) { ShowBannerResult(false, "Не удалось сохранить настройки сторожа в " + AppMeta.ConfigPath); return; }
 
             if (_snap.WatchdogTask.Installed)
             {

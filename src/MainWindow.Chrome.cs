@@ -138,7 +138,7 @@ namespace AuraPrint
             _btnSideGuard.HorizontalAlignment = HorizontalAlignment.Stretch;
             _btnSideGuard.Click += async (s, e) =>
             {
-                bool taskInstalled = System.IO.File.Exists(Path.Combine("C:\\Windows\\System32\\Tasks", AppMeta.TaskName));
+                bool taskInstalled = _snap.WatchdogTask.Installed;
                 if (taskInstalled)
                 {
                     var r = MessageBox.Show("Системная задача AURA уже зарегистрирована в Планировщике.\n\nВыполнить проверку и восстановление зависших очередей печати?", AppMeta.AppTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);

@@ -274,14 +274,15 @@ namespace AuraPrint
                 };
                 using (var p = Process.Start(psi))
                 {
-                    string outStr = p.StandardOutput.ReadToEnd();
-                    string errStr = p.StandardError.ReadToEnd();
+                    // Both pipes are read while the process runs, so a full stderr cannot block it and the timeout applies.
+                    var outRead = p.StandardOutput.ReadToEndAsync();
+                    var errRead = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch { }
-                        return Tuple.Create(-1, outStr, "Timeout");
+                        return Tuple.Create(-1, "", "Timeout");
                     }
-                    return Tuple.Create(p.ExitCode, outStr.Trim(), errStr.Trim());
+                    return Tuple.Create(p.ExitCode, outRead.Result.Trim(), errRead.Result.Trim());
                 }
             }
             catch (Exception ex)
@@ -721,7 +722,8 @@ namespace AuraPrint
                         using (RegistryKey subK = key.OpenSubKey(sub))
                         {
                             if (subK == null) continue;
-                            string h = Convert.ToString(subK.GetValue("HostName") ?? subK.GetValue("IPAddress") ?? "");
+                            string h = Convert.ToString(subK.GetValue("HostName") ?? "");
+                            if (h == "") h = Convert.ToString(subK.GetValue("IPAddress") ?? "");
                             int snmpV = 0;
                             object snmpObj = subK.GetValue("SNMP Enabled");
                             if (snmpObj != null) int.TryParse(snmpObj.ToString(), out snmpV);
@@ -959,6 +961,7 @@ namespace AuraPrint
         public static ActionResult BringPrinterOnline(string printerName, bool setDefault)
         {
             var details = new List<string>();
+            bool offlineCleared = true;
             try
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + printerName, true))
@@ -975,7 +978,11 @@ namespace AuraPrint
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                offlineCleared = false;
+                details.Add("Не удалось снять флаг «Работать автономно» (WorkOffline): " + ex.Message);
+            }
 
             if (ResumePrinterNative(printerName)) details.Add("Очередь печати активна (снята пауза).");
 
@@ -993,6 +1000,7 @@ namespace AuraPrint
                 if (SetDefaultPrinterNative(printerName)) details.Add("Закреплён принтером по умолчанию (автосмена Windows отключена).");
             }
 
+            if (!offlineCleared) return ActionResult.Fail("Принтер «" + printerName + "» не удалось перевести в рабочий режим.", details.ToArray());
             return ActionResult.Success("Принтер «" + printerName + "» переведён в рабочий режим.", details.ToArray());
         }
 
@@ -1203,7 +1211,7 @@ namespace AuraPrint
             existingCfg.Enabled = true;
 
             if (setDefault) cfg.PreferredDefaultPrinter = targetName;
-            cfg.Save();
+            if (!cfg.Save()) return ActionResult.Fail("Принтер «" + targetName + "» подключён (" + ip + "), но не взят под защиту: не удалось записать " + AppMeta.ConfigPath, details.ToArray());
 
             AppMeta.AppendLogFile("Stabilized printer '" + targetName + "' -> " + ip + " (" + effMode + ")");
             return ActionResult.Success("Принтер «" + targetName + "» стабильно подключён (" + ip + ").", details.ToArray());
@@ -1251,7 +1259,7 @@ namespace AuraPrint
             existing.Hostname = host;
             existing.Enabled = true;
             if (setDefault) cfg.PreferredDefaultPrinter = uncPath;
-            cfg.Save();
+            if (!cfg.Save()) return ActionResult.Fail("Общий принтер " + uncPath + " подключён, но не взят под защиту: не удалось записать " + AppMeta.ConfigPath, details.ToArray());
 
             AppMeta.AppendLogFile("Connected SMB printer " + uncPath);
             return ActionResult.Success("Общий принтер " + uncPath + " подключён и взят под защиту.", details.ToArray());
@@ -1613,7 +1621,7 @@ namespace AuraPrint
                     return ActionResult.Fail("Файл профиля не содержит принтеров.");
                 }
 
-                incoming.Save();
+                if (!incoming.Save()) return ActionResult.Fail("Не удалось сохранить профиль в " + AppMeta.ConfigPath);
                 var details = new List<string>();
 
                 foreach (var g in incoming.GuardedPrinters)

@@ -67,8 +67,21 @@ namespace AuraPrint.Tests
             Assert.Equal("Профиль импортирован и применён (2 принтеров).", r.Message);
             Assert.Equal(new[] { "Office IP", "\\\\localhost\\Office" }, AppConfig.Load().GuardedPrinters.Select(g => g.Name));
 
+            File.Delete(AppMeta.ConfigPath);
+            Directory.CreateDirectory(AppMeta.ConfigPath);
+            try { Assert.Equal("Не удалось сохранить профиль в " + AppMeta.ConfigPath, PrinterEngine.ImportAndApplyProfile(profile).Message); }
+            finally { Directory.Delete(AppMeta.ConfigPath); }
+
             File.WriteAllText(profile, "{\"GuardedPrinters\":[]}");
             Assert.Equal("Файл профиля не содержит принтеров.", PrinterEngine.ImportAndApplyProfile(profile).Message);
+        }
+
+        [Fact]
+        public void RunExe_KillsChildThatOutlivesTimeout()
+        {
+            Tuple<int, string, string> r = PrinterEngine.RunExe("sleep", "5", 300);
+            Assert.Equal(-1, r.Item1);
+            Assert.Equal("Timeout", r.Item3);
         }
 
         [Fact]

@@ -69,6 +69,14 @@ namespace AuraPrint.Tests
         }
 
         [Fact]
+        public void TcpIpPortSetByAddress_GivesItsIp()
+        {
+            Queues(Queue("Canon TCP", "Canon Generic Plus UFR II", "AURA_TCP_test"));
+            TcpIpPort("AURA_TCP_test", false, hostName: "");
+            Assert.Equal("127.0.0.1", PrinterEngine.GetWindowsPrinters(false).Single().DetectedIp);
+        }
+
+        [Fact]
         public void HealthIndex_SubtractsEachRiskFromHundred()
         {
             // spooler stopped (-40), watchdog not installed (-15) and no physical printer (-30)
@@ -166,11 +174,12 @@ namespace AuraPrint.Tests
             return Registry.LocalMachine.CreateSubKey(path);
         }
 
-        private void TcpIpPort(string port, bool snmp)
+        private void TcpIpPort(string port, bool snmp, string hostName = "127.0.0.1")
         {
             using (RegistryKey k = Key(PortsKey + port))
             {
-                k.SetValue("HostName", "127.0.0.1");
+                k.SetValue("HostName", hostName);
+                k.SetValue("IPAddress", "127.0.0.1");
                 k.SetValue("SNMP Enabled", snmp ? 1 : 0, RegistryValueKind.DWord);
             }
         }
